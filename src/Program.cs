@@ -23,7 +23,7 @@ namespace TorbeNex
       string c;
       long rousmd;
 
-      using (BinaryReader reader = new BinaryReader(new FileStream(file, FileMode.Open)))
+      using (BinaryReader reader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read)))
       {
         // FileMode.Create overwrites any earlier .csv of the same name.
         using (FileStream fs = new FileStream(file + ".csv", FileMode.Create))
@@ -224,7 +224,7 @@ namespace TorbeNex
       {
         return string.Empty;
       }
-      var s = UTF7Encoding.UTF7.GetString(value);
+      var s = Encoding.Latin1.GetString(value);
       return s;
     }
   }

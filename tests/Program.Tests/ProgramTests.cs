@@ -68,14 +68,14 @@ namespace TorbeNex.Tests
     {
       var dir = NewFolder();
       File.WriteAllBytes(Path.Combine(dir, "a.rec"),
-        Rec(258, 3600000, 1, 3723000, Wide("L1"), Encoding.ASCII.GetBytes("S1"), Wide("SCR"))
+        Rec(258, 3600000, 1, 3723000, Wide("L+1"), Encoding.ASCII.GetBytes("S1"), Wide("SCR"))
           .Concat(Rec(365, 1000, 2, 60000, Wide("LOT"), Encoding.ASCII.GetBytes("07"), Wide("X"))).ToArray());
       File.WriteAllBytes(Path.Combine(dir, "b.rec"),
         Rec(1, 7200000, 258, 1000, Wide("B"), Encoding.ASCII.GetBytes("S2"), Wide("Y")));
 
       var (code, output, _) = Run(dir);
 
-      var a = new[] { "SCR; L1; S1; 28.07.1927 01:00:00; 13.11.1926 01:02:03", "X; LOT; 07; 12.11.1927 00:00:01; 14.11.1926 00:01:00" };
+      var a = new[] { "SCR; L+1; S1; 28.07.1927 01:00:00; 13.11.1926 01:02:03", "X; LOT; 07; 12.11.1927 00:00:01; 14.11.1926 00:01:00" };
       var b = new[] { "Y; B; S2; 13.11.1926 02:00:00; 28.07.1927 00:00:01" };
       Assert.Equal(0, code);
       Assert.Equal(a, File.ReadAllLines(Path.Combine(dir, "a.rec.csv")));
