@@ -41,9 +41,6 @@ namespace TorbeNex
             string lot;
             string slotid;
             string screenid;
-            string spacesword;
-            string slotdetails;
-            string sscreenidpadding;
             string sroudt;
             string srousmdt;
             int rownumber = 0;
@@ -168,7 +165,6 @@ namespace TorbeNex
                 i = i + 1;
                 screenid = screenid + ReadChar(reader);
               }
-              spacesword = screenid;
               // A zero day count leaves the date empty, and the time is still appended after a
               // leading space.
               if (rousmd > 0)
@@ -203,10 +199,8 @@ namespace TorbeNex
               {
                 sroudt = sroudt ?? "";
               }
-              slotdetails = lot ?? "";
-              sscreenidpadding = slotid;
               // Column order is screen id, lot, slot id, then the two date-time stamps.
-              string line = spacesword + "; " + slotdetails + "; " + sscreenidpadding + "; " + sroudt + "; " + srousmdt;
+              string line = screenid + "; " + lot + "; " + slotid + "; " + sroudt + "; " + srousmdt;
               swr.WriteLine(line);
               Console.WriteLine(line);
             }
@@ -224,8 +218,7 @@ namespace TorbeNex
       {
         return string.Empty;
       }
-      var s = Encoding.Latin1.GetString(value);
-      return s;
+      return Encoding.Latin1.GetString(value);
     }
   }
 }
