@@ -21,7 +21,7 @@ namespace TorbeNex
     {
       int i;
       string c;
-      long rousmd;
+      long seconddays;
 
       using (BinaryReader reader = new BinaryReader(new FileStream(file, FileMode.Open, FileAccess.Read)))
       {
@@ -34,15 +34,15 @@ namespace TorbeNex
             Int32 value32;
             Int16 value16;
             Byte @byte;
-            Int64 rouhd = 0;
-            Int64 rouht = 0;
-            Int64 rousmt = 0;
+            Int64 firstdays = 0;
+            Int64 firsttime = 0;
+            Int64 secondtime = 0;
             Double value64;
             string lot;
             string slotid;
             string screenid;
-            string sroudt;
-            string srousmdt;
+            string firstdatetime;
+            string seconddatetime;
             int rownumber = 0;
             // Records are read back to back until the exact end of the stream; a record cut short
             // raises EndOfStreamException.
@@ -63,9 +63,9 @@ namespace TorbeNex
               // The day count is big-endian, high byte first: bytes 01 02 give 258 days after
               // 12.11.1926.
               @byte = reader.ReadByte();
-              rouhd = @byte * 256;
+              firstdays = @byte * 256;
               @byte = reader.ReadByte();
-              rouhd = rouhd + @byte;
+              firstdays = firstdays + @byte;
 
               @byte = reader.ReadByte();
               // A first time byte of 128 or more yields time 0, but the next three bytes are still
@@ -74,17 +74,17 @@ namespace TorbeNex
               {
                 // The time is a big-endian 32-bit millisecond count: bytes 00 36 EE 80 give
                 // 3,600,000 ms, written as 01:00:00.
-                rouht = @byte * 256 * 256 * 256;
+                firsttime = @byte * 256 * 256 * 256;
                 @byte = reader.ReadByte();
-                rouht = rouht + @byte * 256 * 256;
+                firsttime = firsttime + @byte * 256 * 256;
                 @byte = reader.ReadByte();
-                rouht = rouht + @byte * 256;
+                firsttime = firsttime + @byte * 256;
                 @byte = reader.ReadByte();
-                rouht = rouht + @byte;
+                firsttime = firsttime + @byte;
               }
               else
               {
-                rouht = 0;
+                firsttime = 0;
                 @byte = reader.ReadByte();
                 @byte = reader.ReadByte();
                 @byte = reader.ReadByte();
@@ -94,24 +94,24 @@ namespace TorbeNex
               value16 = reader.ReadInt16();
 
               @byte = reader.ReadByte();
-              rousmd = @byte * 256;
+              seconddays = @byte * 256;
               @byte = reader.ReadByte();
-              rousmd = rousmd + @byte;
+              seconddays = seconddays + @byte;
 
               @byte = reader.ReadByte();
               if (@byte < 128)
               {
-                rousmt = @byte * 256 * 256 * 256;
+                secondtime = @byte * 256 * 256 * 256;
                 @byte = reader.ReadByte();
-                rousmt = rousmt + @byte * 256 * 256;
+                secondtime = secondtime + @byte * 256 * 256;
                 @byte = reader.ReadByte();
-                rousmt = rousmt + @byte * 256;
+                secondtime = secondtime + @byte * 256;
                 @byte = reader.ReadByte();
-                rousmt = rousmt + @byte;
+                secondtime = secondtime + @byte;
               }
               else
               {
-                rousmt = 0;
+                secondtime = 0;
                 @byte = reader.ReadByte();
                 @byte = reader.ReadByte();
                 @byte = reader.ReadByte();
@@ -167,40 +167,40 @@ namespace TorbeNex
               }
               // A zero day count leaves the date empty, and the time is still appended after a
               // leading space.
-              if (rousmd > 0)
+              if (seconddays > 0)
               {
-                srousmdt = new DateTime(1926, 11, 12).AddDays(rousmd).ToString("dd.MM.yyyy");
+                seconddatetime = new DateTime(1926, 11, 12).AddDays(seconddays).ToString("dd.MM.yyyy");
               }
               else
               {
-                srousmdt = "";
+                seconddatetime = "";
               }
-              if (rousmt > 0)
+              if (secondtime > 0)
               {
-                srousmdt = srousmdt + " " + TimeSpan.FromMilliseconds(rousmt).ToString();
+                seconddatetime = seconddatetime + " " + TimeSpan.FromMilliseconds(secondtime).ToString();
               }
               else
               {
-                srousmdt = srousmdt ?? "";
+                seconddatetime = seconddatetime ?? "";
               }
-              if (rouhd > 0)
+              if (firstdays > 0)
               {
-                sroudt = new DateTime(1926, 11, 12).AddDays(rouhd).ToString("dd.MM.yyyy");
+                firstdatetime = new DateTime(1926, 11, 12).AddDays(firstdays).ToString("dd.MM.yyyy");
               }
               else
               { 
-                sroudt = "";
+                firstdatetime = "";
               }
-              if (rouht > 0)
+              if (firsttime > 0)
               {
-                sroudt = sroudt + " " + TimeSpan.FromMilliseconds(rouht).ToString();
+                firstdatetime = firstdatetime + " " + TimeSpan.FromMilliseconds(firsttime).ToString();
               }
               else
               {
-                sroudt = sroudt ?? "";
+                firstdatetime = firstdatetime ?? "";
               }
               // Column order is screen id, lot, slot id, then the two date-time stamps.
-              string line = screenid + "; " + lot + "; " + slotid + "; " + sroudt + "; " + srousmdt;
+              string line = screenid + "; " + lot + "; " + slotid + "; " + firstdatetime + "; " + seconddatetime;
               swr.WriteLine(line);
               Console.WriteLine(line);
             }
